@@ -211,7 +211,7 @@ public class Form1Tests : IDisposable
         form.DoubleClickLine("FileCount=1");
         form.DoubleClickLine(null);
         Assert.Null(WaitForFile(program + ".done"));
-        Assert.Null(WaitForFile(count + ".done"));
+        Assert.False(File.Exists(count + ".done"));   // the wait above gave it as long
     }
 
     [Fact]
