@@ -65,7 +65,7 @@ namespace WindowsApplication1
                         COPYDATASTRUCT cdsData = new COPYDATASTRUCT();
                         cdsData = (COPYDATASTRUCT)m.GetLParam(cdsData.GetType());
 
-                        if (def_TagWndMsgID == cdsData.dwData)
+                        if (def_TagWndMsgID == cdsData.dwData.ToUInt64())
                             LoadInfoFromIni(Marshal.PtrToStringAnsi(cdsData.lpData));
 
                         break;
@@ -73,7 +73,9 @@ namespace WindowsApplication1
 
                 case def_TagWndMsgID:
                     {
-                        LoadInfoFromIni(Clipboard.GetData(def_ClipboardFormat).ToString());
+                        object szIniFileName = Clipboard.GetData(def_ClipboardFormat);
+                        if (null != szIniFileName)
+                            LoadInfoFromIni(szIniFileName.ToString());
 
                         break;
                     }
@@ -377,7 +379,7 @@ namespace WindowsApplication1
 
         public struct COPYDATASTRUCT
         {
-            public uint dwData;
+            public UIntPtr dwData;
             public uint cbData;
             public System.IntPtr lpData;
         }

@@ -34,14 +34,16 @@ class PrinterTarget : Form1
         Raise(List, "OnDoubleClick", EventArgs.Empty);
     }
 
-    // Hands the path over by WM_COPYDATA, as the printer does, with the given dwData.
+    // Hands the path over by WM_COPYDATA, as the printer does, with the given dwData, in the
+    // native COPYDATASTRUCT layout: dwData and lpData pointer-sized, lpData after cbData's padding.
     public void SendCopyData(string path, uint dwData)
     {
-        Form1.COPYDATASTRUCT data = new Form1.COPYDATASTRUCT { dwData = dwData, cbData = (uint)path.Length + 1, lpData = Marshal.StringToHGlobalAnsi(path) };
-        IntPtr lParam = Marshal.AllocHGlobal(Marshal.SizeOf(data));
-        Marshal.StructureToPtr(data, lParam, false);
+        IntPtr lpData = Marshal.StringToHGlobalAnsi(path), lParam = Marshal.AllocHGlobal(3 * IntPtr.Size);
+        Marshal.WriteIntPtr(lParam, 0, (IntPtr)dwData);
+        Marshal.WriteIntPtr(lParam, IntPtr.Size, (IntPtr)(path.Length + 1));
+        Marshal.WriteIntPtr(lParam, 2 * IntPtr.Size, lpData);
         Send(Form1.WM_COPYDATA, lParam);
-        Marshal.FreeHGlobal(data.lpData);
+        Marshal.FreeHGlobal(lpData);
         Marshal.FreeHGlobal(lParam);
     }
 }
