@@ -62,8 +62,7 @@ namespace WindowsApplication1
             {
                 case WM_COPYDATA:
                     {
-                        COPYDATASTRUCT cdsData = new COPYDATASTRUCT();
-                        cdsData = (COPYDATASTRUCT)m.GetLParam(cdsData.GetType());
+                        COPYDATASTRUCT cdsData = (COPYDATASTRUCT)m.GetLParam(typeof(COPYDATASTRUCT));
 
                         if (def_TagWndMsgID == cdsData.dwData.ToUInt64())
                             LoadInfoFromIni(Marshal.PtrToStringAnsi(cdsData.lpData));
@@ -187,7 +186,7 @@ namespace WindowsApplication1
             {
                 szFieldName = "File" + nReturnValue.ToString();
 
-                int nRetVal = Form1.GetPrivateProfileString(
+                Form1.GetPrivateProfileString(
                     szKeyName,              // section name
                     szFieldName,            // key name
                     "",                     // default string
