@@ -165,7 +165,7 @@ namespace WindowsApplication1
 
         int LoadFilesFromIni(string szIniFileName, string szKeyName)
         {
-            int nReturnValue, nFileCount;
+            int nFileIndex, nFileCount;
             StringBuilder szReturnedString = new StringBuilder(1024);
             string szFieldName;
 
@@ -182,9 +182,9 @@ namespace WindowsApplication1
 
             listBox_IniFile.Items.Add(szFieldName + "=" + nFileCount.ToString());
 
-            for(nReturnValue = 0; nReturnValue < nFileCount; nReturnValue++)
+            for(nFileIndex = 0; nFileIndex < nFileCount; nFileIndex++)
             {
-                szFieldName = "File" + nReturnValue.ToString();
+                szFieldName = "File" + nFileIndex.ToString();
 
                 Form1.GetPrivateProfileString(
                     szKeyName,              // section name
