@@ -384,9 +384,9 @@ namespace WindowsApplication1
         }
 
         public const int EVENT_MODIFY_STATE = 2;
-        public const int WM_CLOSE = 16; // 0x0010
+        public const int WM_CLOSE = 0x0010;
         public const int SW_SHOWNORMAL = 1;
-        public const int WM_COPYDATA = 74; // 0x004A
+        public const int WM_COPYDATA = 0x004A;
         public const string def_TagWndTitle = "Your Virtual Printer Example Title";   // Just for test
         public const int def_TagWndMsgID = 0x8000;
         public const string def_ClipboardFormat = "Your Virtual Printer Example Clipboard Format";   // Just for test
